@@ -62,13 +62,13 @@ namespace 酒店猫.Tests
 
         string[] 云端列(string sql, params object[] 值) => 云端(sql, 值).Cast<DataRow>().Select(r => r[0].ToString()).ToArray();
 
-        // 运行一次同步，返回它打印的内容
-        static string 同步()
+        // 运行一次同步，确认弹出的消息（平时没有），返回它打印的内容
+        static string 同步(string 消息 = null)
         {
             StringWriter 输出 = new StringWriter();
             TextWriter 原来 = Console.Out;
             Console.SetOut(输出);
-            try { Program.同步(); }
+            try { Assert.Equal(消息, 提示(Program.同步)); }
             finally { Console.SetOut(原来); }
             return 输出.ToString();
         }
@@ -103,12 +103,9 @@ namespace 酒店猫.Tests
             {
                 Assert.Equal(0, data.BenOpen());
                 Assert.Equal(0, data.YunOpen());
-                string 输出 = null;
-                Assert.Equal("连不上本地数据库，检查配置和网络", 提示(() => 输出 = 同步()));
-                Assert.Equal("", 输出);
+                Assert.Equal("", 同步("连不上本地数据库，检查配置和网络"));
                 替身.启动("1433");
-                Assert.Equal("连不上云端数据库，检查网络", 提示(() => 输出 = 同步()));
-                Assert.Equal("", 输出);
+                Assert.Equal("", 同步("连不上云端数据库，检查网络"));
                 替身.停止();
             }
             finally
