@@ -58,6 +58,8 @@ namespace 酒店猫.Tests
 
         void 本地(string sql, params object[] 值) => data.RunProc1(sql, 参数(值));
 
+        void 云端执行(string sql, params object[] 值) => data.RunProc2(sql, 参数(值));
+
         DataRowCollection 云端(string sql, params object[] 值) => data.RunProcReturn2(sql, 参数(值), "t").Tables[0].Rows;
 
         string[] 云端列(string sql, params object[] 值) => 云端(sql, 值).Cast<DataRow>().Select(r => r[0].ToString()).ToArray();
@@ -123,7 +125,7 @@ namespace 酒店猫.Tests
         [Fact]
         public void 云端没有本酒店时登记一次()
         {
-            data.RunProc2("delete from hotel where hotel_code = @p0", 参数(new object[] { "H001" }));
+            云端执行("delete from hotel where hotel_code = @p0", "H001");
             同步();
             同步();
             DataRowCollection 行 = 云端("select id, name, valid_date, ramark from hotel where hotel_code = @p0", "H001");
@@ -136,7 +138,7 @@ namespace 酒店猫.Tests
         {
             本地("insert into t_r_room (id, hotel_code, room_no, room_type_code, floor, room_state_code, publish) values (@p0, @p1, @p2, @p3, @p4, @p5, @p6)", 41, "H001", "301", "SR", "F2", "VD", "1");
             本地("insert into t_r_room (id, hotel_code, room_no, room_type_code, floor, room_state_code, publish) values (@p0, @p1, @p2, @p3, @p4, @p5, @p6)", 42, "H001", "302", "SR", "F2", "VD", "0");
-            data.RunProc2("insert into room (id, hotel_code, room_no) values (@p0, @p1, @p2)", 参数(new object[] { 49, "H001", "999" }));
+            云端执行("insert into room (id, hotel_code, room_no) values (@p0, @p1, @p2)", 49, "H001", "999");
             同步();
             Assert.Equal(new[] { "101", "102", "201", "301" }, 云端列("select room_no from room where hotel_code = @p0 order by room_no", "H001"));
             Assert.Equal(new object[] { "二楼", "双床房", "VD" }, 云端("select floor, room_type, room_state from room where room_no = @p0", "301")[0].ItemArray);
@@ -207,7 +209,7 @@ namespace 酒店猫.Tests
         public void 交班只传云端最大ID以上的()
         {
             // 云端没有本酒店的交班时，最大ID为空，当作0
-            data.RunProc2("delete from shift where hotelcode = @p0", 参数(new object[] { "H001" }));
+            云端执行("delete from shift where hotelcode = @p0", "H001");
             本地("insert into t_h_shift (id, hotelcode, whether) values (@p0, @p1, @p2)", 111, "H001", "1");
             本地("insert into t_h_shift (id, hotelcode, whether) values (@p0, @p1, @p2)", 112, "H001", "0");
             Assert.Contains("shift 3", 同步());

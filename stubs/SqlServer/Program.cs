@@ -124,7 +124,7 @@ class Session
         if (m.Success)
         {
             string table = Table(m.Groups[1].Value);
-            List<object[]> columns = Query("select cid + 1, name, null, null from pragma_table_info(@t)", ("@t", table)).ToList();
+            List<object[]> columns = Query("select cid + 1, name, null, null from pragma_table_info(@t)", ("@t", table));
             Result(new[] { "" }, new[] { new object[] { 0 } }, 0xFD);
             Result(columns.Select(c => (string)c[1]).ToArray(), new object[0][], 0xFD);
             Result(new[] { "colid", "name", "tds_collation", "collation_name" }, columns, 0xFD);
@@ -233,11 +233,18 @@ class Session
         return c;
     }
 
-    IEnumerable<object[]> Query(string sql, params (string, object)[] ps)
+    List<object[]> Query(string sql, params (string, object)[] ps)
     {
         using SqliteCommand c = Command(sql, ps.ToList());
         using SqliteDataReader r = c.ExecuteReader();
-        while (r.Read()) yield return Enumerable.Range(0, r.FieldCount).Select(r.GetValue).ToArray();
+        return Rows(r);
+    }
+
+    static List<object[]> Rows(SqliteDataReader r)
+    {
+        List<object[]> rows = new List<object[]>();
+        while (r.Read()) rows.Add(Enumerable.Range(0, r.FieldCount).Select(r.GetValue).ToArray());
+        return rows;
     }
 
     void Execute(string sql, List<(string, object)> ps, bool rpc)
@@ -249,9 +256,7 @@ class Session
             do
             {
                 if (r.FieldCount == 0) continue;
-                List<object[]> rows = new List<object[]>();
-                while (r.Read()) rows.Add(Enumerable.Range(0, r.FieldCount).Select(r.GetValue).ToArray());
-                Result(Enumerable.Range(0, r.FieldCount).Select(r.GetName).ToArray(), rows, (byte)(rpc ? 0xFF : 0xFD));
+                Result(Enumerable.Range(0, r.FieldCount).Select(r.GetName).ToArray(), Rows(r), (byte)(rpc ? 0xFF : 0xFD));
             } while (r.NextResult());
             End(rpc, 0x10, Math.Max(r.RecordsAffected, 0));
         }
