@@ -16,7 +16,7 @@ namespace 酒店猫.BaseClass
         /// sit inside the quoted SQL literals built below without ending them early.
         /// </summary>
         private string 公参酒店标识 = (ConfigurationManager.AppSettings["酒店标识"] ?? "").Replace("'", "''");
-        public string 云连接字串 = "Server=cloud.example,1435; DataBase=hotelwx;User ID=<cloud-user>;PWD=<cloud-password>";
+        public string 云连接字串 = "Server=cloud.example,1435; DataBase=hotelwx;User ID=" + ConfigurationManager.AppSettings["云用户名"] + ";PWD=" + ConfigurationManager.AppSettings["云密码"];
         /// <summary>
         /// 酒店猫变化
         /// </summary>

@@ -32,9 +32,11 @@ namespace 酒店猫.BaseClass
 
         string DataBasename2 = "hotelwx";
 
-        string UserID2 = "<cloud-user>";
+        //云端用户名
+        string UserID2 = ConfigurationManager.AppSettings["云用户名"];
 
-        string PWD2 = "<cloud-password>";
+        //云端密码
+        string PWD2 = ConfigurationManager.AppSettings["云密码"];
 
         private SqlConnection con1;
         private SqlConnection con2;
@@ -72,15 +74,14 @@ namespace 酒店猫.BaseClass
         {
             if (con2 == null) { con2 = new SqlConnection("Server=" + DataSource2 + ";DataBase=" + DataBasename2 + ";User ID=" + UserID2 + ";PWD=" + PWD2); }
             if (con2.State == ConnectionState.Closed) {
-                // A failed open is ignored here. The caller's command then fails on a closed
-                // connection and raises the error instead.
+                // A failed open is passed on, so the caller gets the real error.
                 try
                 {
                     con2.Open();
                 }
                 catch
                 {
-
+                    throw;
                 }
             }
         }
@@ -287,8 +288,14 @@ namespace 酒店猫.BaseClass
         {
             SqlDataAdapter sda = CreateDataAdaper2(procName, prams);
             DataSet da = new DataSet();
-            sda.Fill(da, tbName);
-            Close2();
+            try
+            {
+                sda.Fill(da, tbName);
+            }
+            finally
+            {
+                Close2();
+            }
             return da;
         }
 
@@ -300,12 +307,18 @@ namespace 酒店猫.BaseClass
         public DataSet RunProcReturn2(string procName, string tbName)
         {
 
-            // There is no catch here, so cloud query failures reach the caller. If an exception is
-            // thrown, Close2 is skipped and con2 stays open.
+            // There is no catch here, so cloud query failures reach the caller. con2 is closed
+            // either way.
             SqlDataAdapter sda = CreateDataAdaper2(procName, null);
             DataSet da = new DataSet();
-            sda.Fill(da, tbName);
-            Close2();
+            try
+            {
+                sda.Fill(da, tbName);
+            }
+            finally
+            {
+                Close2();
+            }
             return da;
         }
 

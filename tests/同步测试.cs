@@ -1,10 +1,12 @@
 using System;
+using System.Configuration;
 using System.Data;
 using System.Data.SqlClient;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Reflection;
+using System.Text;
 using System.Threading;
 using System.Windows.Forms;
 using Xunit;
@@ -98,6 +100,10 @@ namespace 酒店猫.Tests
         [Fact]
         public void 连不上数据库时提示且不同步()
         {
+            // 云端的用户名和密码在配置里，不在程序里
+            string 程序 = BitConverter.ToString(File.ReadAllBytes(typeof(DataBase).Assembly.Location));
+            foreach (string 键 in new[] { "云用户名", "云密码" })
+                Assert.DoesNotContain(BitConverter.ToString(Encoding.Unicode.GetBytes(ConfigurationManager.AppSettings[键])), 程序);
             Assert.Equal(1, data.BenOpen());
             Assert.Equal(1, data.YunOpen());
             替身.停止();
