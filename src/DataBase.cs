@@ -73,17 +73,8 @@ namespace 酒店猫.BaseClass
         private void Open2()
         {
             if (con2 == null) { con2 = new SqlConnection("Server=" + DataSource2 + ";DataBase=" + DataBasename2 + ";User ID=" + UserID2 + ";PWD=" + PWD2); }
-            if (con2.State == ConnectionState.Closed) {
-                // A failed open is passed on, so the caller gets the real error.
-                try
-                {
-                    con2.Open();
-                }
-                catch
-                {
-                    throw;
-                }
-            }
+            // A failed open is passed on, as in Open1, so the caller gets the real error.
+            if (con2.State == ConnectionState.Closed) { con2.Open(); }
         }
 
         /// <summary>
