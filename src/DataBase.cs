@@ -261,9 +261,7 @@ namespace 酒店猫.BaseClass
             {
                 MessageBox.Show("连不上本地服务器，检查配置和网络-N2");
 
-                DataSet da = new DataSet();
-                da = null;
-                return da;
+                return null;
             }
 
 
