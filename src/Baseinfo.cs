@@ -273,7 +273,7 @@ WHERE
 
         }
 
-        //获取云交班报表最大ID == 交班变化数
+        //获取云交班报表最大ID == 交班ID
         public DataSet 获取云交班报表最大ID(string tbName)
         {
 
